@@ -122,6 +122,11 @@ static BOOL finish(Out *o, DWORD *needed) {
   return 1;
 }
 
+static BOOL listed(Out *o, int n, DWORD *needed, DWORD *returned) {
+  *returned = o->base && o->used <= o->size ? (DWORD)n : 0;
+  return n == 0 ? (*needed = 0, errno = 0, 1) : finish(o, needed);
+}
+
 static Out out(void *buffer, DWORD size, size_t records) {
   Out o = { size >= records ? buffer : NULL, records, size };
   return o;
@@ -148,8 +153,7 @@ BOOL EnumPrintersW(DWORD flags, WCHAR *name, DWORD level, void *buffer, DWORD si
     if (o.base) ((PRINTER_INFO_2 *)buffer)[i] = q;
   }
   release(list, n);
-  *returned = o.base && o.used <= o.size ? (DWORD)n : 0;
-  return n == 0 ? (*needed = 0, errno = 0, 1) : finish(&o, needed);
+  return listed(&o, n, needed, returned);
 }
 
 BOOL EnumPortsW(WCHAR *name, DWORD level, void *buffer, DWORD size, DWORD *needed, DWORD *returned) {
@@ -166,8 +170,7 @@ BOOL EnumPortsW(WCHAR *name, DWORD level, void *buffer, DWORD size, DWORD *neede
     if (o.base) ((PORT_INFO_2 *)buffer)[i] = port;
   }
   release(list, n);
-  *returned = o.base && o.used <= o.size ? (DWORD)n : 0;
-  return n == 0 ? (*needed = 0, errno = 0, 1) : finish(&o, needed);
+  return listed(&o, n, needed, returned);
 }
 
 BOOL EnumPrinterDriversW(WCHAR *name, WCHAR *environment, DWORD level, void *buffer, DWORD size, DWORD *needed, DWORD *returned) {
@@ -184,8 +187,7 @@ BOOL EnumPrinterDriversW(WCHAR *name, WCHAR *environment, DWORD level, void *buf
     if (o.base) ((WCHAR **)buffer)[i] = driver;
   }
   release(list, n);
-  *returned = o.base && o.used <= o.size ? (DWORD)n : 0;
-  return n == 0 ? (*needed = 0, errno = 0, 1) : finish(&o, needed);
+  return listed(&o, n, needed, returned);
 }
 
 BOOL OpenPrinterW(WCHAR *name, Printer **handle, PRINTER_DEFAULTS *defaults) {
