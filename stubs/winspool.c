@@ -143,12 +143,13 @@ BOOL EnumPrintersW(DWORD flags, WCHAR *name, DWORD level, void *buffer, DWORD si
     PRINTER_INFO_2 q = { 0 };
     const char *queue = list[i]->d_name;
     struct dirent **pending;
+    char folder[600];
     path(p, "queues", queue, "driver"); q.driver = putwide(&o, text(p, driver));
     path(p, "queues", queue, "port"); q.port = putwide(&o, text(p, port));
     q.name = putwide(&o, queue); q.processor = putwide(&o, "winprint"); q.datatype = putwide(&o, "RAW");
-    path(p, "queues", queue, "pending");
-    int jobs = scandir(p, &pending, NULL, NULL);
-    if (jobs > 0) { q.jobs = jobs - 2; release(pending, jobs); }
+    snprintf(folder, sizeof folder, "queues/%s/pending", queue);
+    q.jobs = names(folder, &pending);
+    release(pending, q.jobs);
     q.attributes = 0x40; q.priority = q.defaultpriority = 1;
     if (o.base) ((PRINTER_INFO_2 *)buffer)[i] = q;
   }
@@ -307,18 +308,19 @@ Printer *AddPrinterW(WCHAR *server, DWORD level, PRINTER_INFO_2 *info) {
 }
 
 BOOL DeletePrinter(Printer *h) {
-  char p[1024];
+  char p[1024], folder[600];
   struct dirent **list;
   if (!h) return fail(6);
   if (!(h->access & ACCESS_ADMIN)) return fail(5);
-  path(p, "queues", h->queue, "pending");
-  int n = scandir(p, &list, NULL, NULL);
+  snprintf(folder, sizeof folder, "queues/%s/pending", h->queue);
+  int n = names(folder, &list);
+  path(p, folder, NULL, NULL);
   for (int i = 0; i < n; i++) {
     char job[1300];
     snprintf(job, sizeof job, "%s/%s", p, list[i]->d_name);
-    if (list[i]->d_name[0] != '.') unlink(job);
+    unlink(job);
   }
-  if (n > 0) release(list, n);
+  release(list, n);
   rmdir(p);
   const char *files[] = { "driver", "port", "global.devmode", "user.devmode" };
   for (int i = 0; i < 4; i++) { path(p, "queues", h->queue, files[i]); unlink(p); }
