@@ -275,9 +275,9 @@ public static class PrinterNative {
       FormInfo form=new FormInfo{Flags=2,Name="DALRERIX 32x19 mm",Size=new SizeL{W=32000,H=19000},Area=new RectL{L=0,T=0,R=32000,B=19000}};
       bool added=AddForm(h,1,ref form);
       int addError=Marshal.GetLastWin32Error();
-      // Error 183 is let through, so an existing form with this name goes on to the size check
-      // below.
-      if(!added && addError!=183)
+      // Error 80 (file exists) is let through, so an existing form with this name goes on to the
+      // size check below.
+      if(!added && addError!=80)
         throw new Win32Exception(addError);
       uint need;
       GetForm(h,"DALRERIX 32x19 mm",1,IntPtr.Zero,0,out need);

@@ -16,7 +16,7 @@ typedef uint16_t WCHAR;
 typedef uint32_t DWORD;
 typedef int BOOL;
 
-enum { ACCESS_ADMIN = 4, INSUFFICIENT_BUFFER = 122, INVALID_LEVEL = 124, ALREADY_EXISTS = 183, UNKNOWN_PORT = 1796,
+enum { ACCESS_ADMIN = 4, INSUFFICIENT_BUFFER = 122, INVALID_LEVEL = 124, FILE_EXISTS = 80, UNKNOWN_PORT = 1796,
        UNKNOWN_DRIVER = 1797, INVALID_PRINTER_NAME = 1801, PRINTER_EXISTS = 1802, INVALID_DATATYPE = 1804,
        INVALID_ENVIRONMENT = 1805, SPOOLER_DOWN = 1722, INVALID_FORM_NAME = 1902, NO_STARTDOC = 3003 };
 enum { DEVMODE_SIZE = 220, DRIVER_EXTRA = 8 };
@@ -337,7 +337,7 @@ BOOL AddFormW(Printer *h, DWORD level, FORM_INFO_1 *form) {
   if (!valid(name)) return fail(87);
   path(p, "forms", NULL, NULL); mkdir(p, 0755);
   path(p, "forms", name, NULL);
-  if (exists(p)) return fail(ALREADY_EXISTS);
+  if (exists(p)) return fail(FILE_EXISTS);
   int n = snprintf(line, sizeof line, "%u %d %d %d %d %d %d\n", form->flags, form->cx, form->cy, form->left, form->top, form->right, form->bottom);
   return writefile(p, line, n) ? (errno = 0, 1) : fail(errno);
 }
