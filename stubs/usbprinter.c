@@ -1,6 +1,6 @@
 /* Stand-in for the two kernel32.dll calls that read a USB printer's IEEE 1284 ID, for running
  * under Mono on Linux: not Windows. Each stand-in printer is a file SPOOLER_STUB_DIR/usb/PORT
- * that plug.sh writes: its device path on the first line, its 1284 ID on the second. It is
+ * that standin.sh writes: its device path on the first line, its 1284 ID on the second. It is
  * preloaded (LD_PRELOAD), since Mono maps kernel32.dll to its own symbols. */
 #include <dirent.h>
 #include <errno.h>
