@@ -231,7 +231,7 @@ public static class PrinterNative {
     // The 64-byte form name field is cleared first. The 15-character name takes 30 UTF-16 bytes,
     // so the rest stays as null terminator.
     Array.Clear(mode,102,64);
-    byte[] name=System.Text.Encoding.Unicode.GetBytes("DALRERIX 32x19 mm");
+    byte[] name=System.Text.Encoding.Unicode.GetBytes(LabelProfile.FormName);
     Array.Copy(name,0,mode,102,name.Length);
   }
   private static void WriteShort(byte[] b,int offset,short n) { Array.Copy(BitConverter.GetBytes(n),0,b,offset,2); }
@@ -268,11 +268,11 @@ public static class PrinterNative {
     } finally { if(buf!=IntPtr.Zero)Marshal.FreeHGlobal(buf); ClosePrinter(h); }
   }
   public static void EnsureForm() {
-    nint h=Open("DALRERIX P301A Etiquetas",true);
+    nint h=Open(LabelProfile.QueueName,true);
     try {
       // The printable area equals the full 32000 by 19000 sheet in thousandths of a millimetre, so
       // no margins are set.
-      FormInfo form=new FormInfo{Flags=2,Name="DALRERIX 32x19 mm",Size=new SizeL{W=32000,H=19000},Area=new RectL{L=0,T=0,R=32000,B=19000}};
+      FormInfo form=new FormInfo{Flags=2,Name=LabelProfile.FormName,Size=new SizeL{W=32000,H=19000},Area=new RectL{L=0,T=0,R=32000,B=19000}};
       bool added=AddForm(h,1,ref form);
       int addError=Marshal.GetLastWin32Error();
       // Error 80 (file exists) is let through, so an existing form with this name goes on to the
@@ -280,11 +280,11 @@ public static class PrinterNative {
       if(!added && addError!=80)
         throw new Win32Exception(addError);
       uint need;
-      GetForm(h,"DALRERIX 32x19 mm",1,IntPtr.Zero,0,out need);
+      GetForm(h,LabelProfile.FormName,1,IntPtr.Zero,0,out need);
       if(need==0) throw new SetupError("form_not_found");
       nint p=Marshal.AllocHGlobal((int)need);
       try {
-        Check(GetForm(h,"DALRERIX 32x19 mm",1,p,need,out need));
+        Check(GetForm(h,LabelProfile.FormName,1,p,need,out need));
         var actual=(FormInfo)Marshal.PtrToStructure(p,typeof(FormInfo));
         // A form that already exists under this name but has other dimensions is reported as a
         // conflict, not overwritten.
@@ -296,14 +296,14 @@ public static class PrinterNative {
   public static void Create(InstallPlan plan) {
     // The queue always gets the fixed name, the RAW datatype and the winprint processor. The
     // driver and port come from the plan.
-    var info=new PrinterInfo{Name="DALRERIX P301A Etiquetas",Driver=plan.Driver,Port=plan.Port,Processor="winprint",Datatype="RAW",Attributes=0x40,Priority=1,DefaultPriority=1};
+    var info=new PrinterInfo{Name=LabelProfile.QueueName,Driver=plan.Driver,Port=plan.Port,Processor="winprint",Datatype="RAW",Attributes=0x40,Priority=1,DefaultPriority=1};
     nint h=AddPrinter(null,2,ref info);
     if(h==IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error());
     // The handle is only used to confirm the queue was created; it is closed at once.
     ClosePrinter(h);
   }
   public static void Port(string port) {
-    nint h=Open("DALRERIX P301A Etiquetas",true);
+    nint h=Open(LabelProfile.QueueName,true);
     try {
       uint need; GetPrinter(h,5,IntPtr.Zero,0,out need); nint buf=Marshal.AllocHGlobal((int)need);
       try {
@@ -318,12 +318,12 @@ public static class PrinterNative {
     } finally { ClosePrinter(h); }
   }
   public static void RemoveOwnedCreatedQueue() {
-    nint h=Open("DALRERIX P301A Etiquetas",true);
+    nint h=Open(LabelProfile.QueueName,true);
     // Deleting needs the administrative handle. The handle is still closed after the delete.
     try { Check(DeletePrinter(h)); } finally { ClosePrinter(h); }
   }
   public static int Raw(byte[] bytes,string title) {
-    nint h=Open("DALRERIX P301A Etiquetas",false); uint job=0;
+    nint h=Open(LabelProfile.QueueName,false); uint job=0;
     bool started=false;
     try {
       DocInfo doc=new DocInfo{Name=title,Datatype="RAW"};

@@ -106,8 +106,8 @@ namespace Dalrerix.P301A {
     // restored only if they were read, and the error is appended to Detail while Ok stays true.
     if(result.Ok){
      byte[] oldMode=null;bool changed=false;
-     try{oldMode=PrinterNative.GetMode("DALRERIX P301A Etiquetas",9u);changed=true;var mode=PrinterNative.NormalizedLabelMode("DALRERIX P301A Etiquetas");PrinterNative.SetMode("DALRERIX P301A Etiquetas",mode,9u);if(!PrinterNative.Matches(PrinterNative.GetMode("DALRERIX P301A Etiquetas",9u)))throw new SetupError("user_paper_verify_failed");}
-     catch(Exception ex){if(changed)try{PrinterNative.SetMode("DALRERIX P301A Etiquetas",oldMode,9u);}catch{}result.Detail=(result.Detail??"")+" user_preference_not_applied: "+ex.Message;}}
+     try{oldMode=PrinterNative.GetMode(LabelProfile.QueueName,9u);changed=true;var mode=PrinterNative.NormalizedLabelMode(LabelProfile.QueueName);PrinterNative.SetMode(LabelProfile.QueueName,mode,9u);if(!PrinterNative.Matches(PrinterNative.GetMode(LabelProfile.QueueName,9u)))throw new SetupError("user_paper_verify_failed");}
+     catch(Exception ex){if(changed)try{PrinterNative.SetMode(LabelProfile.QueueName,oldMode,9u);}catch{}result.Detail=(result.Detail??"")+" user_preference_not_applied: "+ex.Message;}}
     return result;
    }
   }
@@ -145,7 +145,7 @@ namespace Dalrerix.P301A {
      var inventory=PrinterNative.Inspect();var automatic=SelectTarget.Automatic(inventory);byte[] existing=null,normalized=null;string error=null;
      // A failure reading or normalizing the mode is reported in error instead of aborting the
      // inspection.
-     if(inventory.Queues.Any(q=>q.Name=="DALRERIX P301A Etiquetas")){try{existing=PrinterNative.GetMode("DALRERIX P301A Etiquetas",8u);normalized=PrinterNative.NormalizedLabelMode("DALRERIX P301A Etiquetas");}catch(Exception ex){error=ex.Message;}}
+     if(inventory.Queues.Any(q=>q.Name==LabelProfile.QueueName)){try{existing=PrinterNative.GetMode(LabelProfile.QueueName,8u);normalized=PrinterNative.NormalizedLabelMode(LabelProfile.QueueName);}catch(Exception ex){error=ex.Message;}}
      File.WriteAllText(Arg(args,"--inspect"),new JavaScriptSerializer().Serialize(new{inventory=inventory,automatic=automatic,existing_mode_matches=PrinterNative.Matches(existing),in_memory_normalization_matches=PrinterNative.Matches(normalized),error=error,read_only=true,windows_modified=false,physical_print_tested=false}));
      return 0;
     }

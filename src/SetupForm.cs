@@ -156,7 +156,7 @@ namespace Dalrerix.P301A
             ports.SelectedIndexChanged += delegate { RefreshPlan(); };
             detailPanel.Controls.Add(ports);
             models = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(355, 3), Width = 345 };
-            models.Items.AddRange(new object[] { "Xprinter XP-P301A", "Xprinter XP-TT434B" });
+            models.Items.AddRange(new object[] { LabelProfile.NativeDriver, LabelProfile.CompatibleDriver });
             models.SelectedIndex = 0;
             models.SelectedIndexChanged += delegate { RefreshPlan(); };
             detailPanel.Controls.Add(models);
@@ -284,10 +284,9 @@ namespace Dalrerix.P301A
             advanced.Enabled = !value;
             languages.Enabled = !value;
             ports.Enabled = !value;
-            // The model list is locked when a queue named "DALRERIX P301A Etiquetas" already exists,
-            // because Scan then selects that queue's driver; this name has to match the one used
-            // in Scan.
-            models.Enabled = !value && (inventory == null || !inventory.Queues.Any(q => q.Name == "DALRERIX P301A Etiquetas"));
+            // The model list is locked when the label queue already exists, because Scan then
+            // selects that queue's driver.
+            models.Enabled = !value && (inventory == null || !inventory.Queues.Any(q => q.Name == LabelProfile.QueueName));
             confirm.Enabled = !value;
             done.Enabled = !value;
             test.Enabled = !value && !preview && last != null && last.Ok;
@@ -309,13 +308,13 @@ namespace Dalrerix.P301A
                 // choice can never offer a non-USB port.
                 foreach (var port in inventory.Ports.Where(LabelProfile.IsUsb)) ports.Items.Add(port.Name);
                 var target = SelectTarget.Automatic(inventory);
-                var existing = inventory.Queues.FirstOrDefault(q => q.Name == "DALRERIX P301A Etiquetas");
+                var existing = inventory.Queues.FirstOrDefault(q => q.Name == LabelProfile.QueueName);
                 models.Enabled = existing == null;
                 // The existing queue's driver is reused only when LabelProfile.Supported accepts
                 // it; otherwise the first model is chosen. These assignments fire the change
                 // handlers, and RefreshPlan runs while busy, so it only rebuilds the plan, which
                 // is set again just below.
-                models.SelectedItem = existing != null && LabelProfile.Supported(existing.Driver) ? existing.Driver : "Xprinter XP-P301A";
+                models.SelectedItem = existing != null && LabelProfile.Supported(existing.Driver) ? existing.Driver : LabelProfile.NativeDriver;
                 if (target != null) ports.SelectedItem = target.Port;
                 else if (ports.Items.Count == 1) ports.SelectedIndex = 0;
                 plan = target;

@@ -69,7 +69,7 @@ namespace Dalrerix.P301A {
   /// Matches the queue by exact name. The backup stores the driver, the port and the 8u mode bytes
   /// that ConfigurePaper later overwrites.
   /// </summary>
-  public QueueBackup Capture(){var q=Inspect().Queues.FirstOrDefault(x=>x.Name=="DALRERIX P301A Etiquetas");if(q!=null)return new QueueBackup{Existed=true,Driver=q.Driver,Port=q.Port,GlobalMode=PrinterNative.GetMode(q.Name,8u)};return new QueueBackup{Existed=false};}
+  public QueueBackup Capture(){var q=Inspect().Queues.FirstOrDefault(x=>x.Name==LabelProfile.QueueName);if(q!=null)return new QueueBackup{Existed=true,Driver=q.Driver,Port=q.Port,GlobalMode=PrinterNative.GetMode(q.Name,8u)};return new QueueBackup{Existed=false};}
   public void WriteBackup(QueueBackup backup){File.WriteAllText(Path.Combine(runRoot,"before.json"),new JavaScriptSerializer().Serialize(backup),Encoding.UTF8);}
   public void CreateQueue(InstallPlan plan){PrinterNative.Create(plan);Log("Queue created");}
   public void SetPort(string port){PrinterNative.Port(port);Log("Port updated "+port);}
@@ -77,11 +77,11 @@ namespace Dalrerix.P301A {
   /// The form is ensured before the mode is built and written; VerifyPaper rereads the same 8u
   /// setting.
   /// </summary>
-  public void ConfigurePaper(){PrinterNative.EnsureForm();var mode=PrinterNative.NormalizedLabelMode("DALRERIX P301A Etiquetas");PrinterNative.SetMode("DALRERIX P301A Etiquetas",mode,8u);}
-  public void VerifyPaper(){if(!PrinterNative.Matches(PrinterNative.GetMode("DALRERIX P301A Etiquetas",8u)))throw new SetupError("paper_verify_failed");Log("Global form verified 32x19 mm");}
+  public void ConfigurePaper(){PrinterNative.EnsureForm();var mode=PrinterNative.NormalizedLabelMode(LabelProfile.QueueName);PrinterNative.SetMode(LabelProfile.QueueName,mode,8u);}
+  public void VerifyPaper(){if(!PrinterNative.Matches(PrinterNative.GetMode(LabelProfile.QueueName,8u)))throw new SetupError("paper_verify_failed");Log("Global form verified 32x19 mm");}
   public int ConfigureDevice(){var id=PrinterNative.Raw(LabelProfile.ConfigureOnly(),"DALRERIX P301A - Size and Gap (no label)");Log("Configuration job queued "+id);return id;}
-  public void SaveProfile(InstallPlan plan){File.WriteAllText(Path.Combine(runRoot,"profile.json"),new JavaScriptSerializer().Serialize(new{queue="DALRERIX P301A Etiquetas",width_mm=32,height_mm=19,gap_mm=2,dpi=203,windows_port=plan.Port,windows_driver=plan.Driver,dalrerix_output_format="label_32x19",business_database_modified=false}),Encoding.UTF8);Log("Profile saved; DALRERIX routing unchanged");}
-  public void Restore(QueueBackup backup){PrinterNative.Port(backup.Port);PrinterNative.SetMode("DALRERIX P301A Etiquetas",backup.GlobalMode,8u);Log("Existing queue restored");}
+  public void SaveProfile(InstallPlan plan){File.WriteAllText(Path.Combine(runRoot,"profile.json"),new JavaScriptSerializer().Serialize(new{queue=LabelProfile.QueueName,width_mm=LabelProfile.WidthMm,height_mm=LabelProfile.HeightMm,gap_mm=LabelProfile.GapMm,dpi=203,windows_port=plan.Port,windows_driver=plan.Driver,dalrerix_output_format="label_32x19",business_database_modified=false}),Encoding.UTF8);Log("Profile saved; DALRERIX routing unchanged");}
+  public void Restore(QueueBackup backup){PrinterNative.Port(backup.Port);PrinterNative.SetMode(LabelProfile.QueueName,backup.GlobalMode,8u);Log("Existing queue restored");}
   public void RemoveCreatedQueue(){PrinterNative.RemoveOwnedCreatedQueue();Log("Only newly created owned queue removed");}
  }
 }
