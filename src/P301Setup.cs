@@ -216,7 +216,7 @@ public static class DriverInstallation {
     // throws even when the driver is already registered.
     string legacyArguments=Arguments(model,inf);
     if(backend.IsRegistered(model)) { backend.Log("DRIVER_ALREADY_REGISTERED "+model); return; }
-      backend.Log("DRIVER_INSTALL model="+model+" architecture=Windows x64 type=3 ui="+CultureInfo.CurrentUICulture.Name+" version=1.0.3");
+    backend.Log("DRIVER_INSTALL model="+model+" architecture=Windows x64 type=3 ui="+CultureInfo.CurrentUICulture.Name+" version="+Program.Version);
     // Only a missing entry point or DLL falls back to PrintUI. Any other exception from the
     // package API propagates to the caller.
     try { backend.Log("SIGNED_PACKAGE_API interactive=true; Windows publisher confirmation may be required"); backend.InstallSignedPackage(model,inf); }

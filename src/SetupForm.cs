@@ -230,7 +230,7 @@ namespace Dalrerix.P301A
         private void Translate()
         {
             heading.Text = T("标签打印，一步设置", "Etiquetas, listas en un paso");
-            subtitle.Text = T("DALRERIX P301A · USB 标签打印机", "DALRERIX P301A · Impresora USB") + " · 1.0.3";
+            subtitle.Text = T("DALRERIX P301A · USB 标签打印机", "DALRERIX P301A · Impresora USB") + " · " + Program.Version;
             size.Text = T("32 × 19 毫米   ·   间隙 2 毫米", "32 × 19 mm   ·   Separación 2 mm");
             refresh.Text = T("重新检测", "Detectar");
             advanced.Text = manual ? T("收起设备详情", "Ocultar detalles") : T("未识别？选择设备", "Elegir dispositivo");
