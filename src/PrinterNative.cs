@@ -164,7 +164,7 @@ public static class PrinterNative {
   }
   private static string Read1284(string path) {
     try {
-      using(SafeFileHandle h=CreateFile(path,unchecked((uint)0x80000000),3,IntPtr.Zero,3,0,IntPtr.Zero)) {
+      using(SafeFileHandle h=CreateFile(path,0x80000000,3,IntPtr.Zero,3,0,IntPtr.Zero)) {
         if(h.IsInvalid) return "";
         byte[] raw=new byte[4094];
         uint count;
