@@ -168,7 +168,7 @@ public static class SelectTarget {
     if(!IsP301(targetPort.Model)&&current.Queues.Any(q=>q.Port==plan.Port&&!LabelProfile.Supported(q.Driver))) throw new SetupError("usb_port_used_by_other_printer");
     // For an automatic plan, selection is rerun and must give the same port and driver, or the
     // install stops with device_changed.
-    if(!plan.ExplicitPort) { var current2=Automatic(current); if(current2==null||current2.Port!=plan.Port||current2.Driver!=plan.Driver) throw new SetupError("device_changed"); }
+    if(!plan.ExplicitPort) { var rerun=Automatic(current); if(rerun==null||rerun.Port!=plan.Port||rerun.Driver!=plan.Driver) throw new SetupError("device_changed"); }
   }
 }
 
