@@ -3,9 +3,6 @@
  * and port creation, paper setup and checks, profile saving and backup restore. A narrower one
  * covers driver registration and installation.
  */
-using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace Dalrerix.P301A
 {

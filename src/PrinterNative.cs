@@ -16,7 +16,6 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
-using System.Threading;
 
 namespace Dalrerix.P301A {
 public static class PrinterNative {
