@@ -227,7 +227,7 @@ public static class PrinterNative {
     // leaves the choice to the named form.
     WriteShort(mode,76,1); WriteShort(mode,78,0); WriteShort(mode,80,190); WriteShort(mode,82,320);
     WriteShort(mode,84,100); WriteShort(mode,86,1);
-    // The 64-byte form name field is cleared first. The 15-character name takes 30 UTF-16 bytes,
+    // The 64-byte form name field is cleared first. The 17-character name takes 34 UTF-16 bytes,
     // so the rest stays as null terminator.
     Array.Clear(mode,102,64);
     byte[] name=System.Text.Encoding.Unicode.GetBytes(LabelProfile.FormName);
