@@ -51,7 +51,7 @@ namespace Dalrerix.P301A {
    if(!LabelProfile.Supported(model))throw new SetupError("invalid_driver");
    // The 0x8000 = 32768 character capacity is passed in by reference along with the buffer.
    uint characters=0x8000; StringBuilder destination=new StringBuilder((int)characters);
-   Log("UploadPrinterDriverPackage interactive=true flags=0");
+   Log("UploadPrinterDriverPackage interactive=true flags="+DriverInstallation.InteractiveUploadFlags);
    int hr=UploadPrinterDriverPackage(null,inf,"Windows x64",DriverInstallation.InteractiveUploadFlags,IntPtr.Zero,destination,ref characters);
    // The unchecked cast prints negative HRESULTs as eight hex digits, so -1 is logged as FFFFFFFF.
    Log("UploadPrinterDriverPackage HRESULT=0x"+unchecked((uint)hr).ToString("X8"));
